@@ -94,7 +94,7 @@ public sealed class SerialBoardClient : IDisposable
         return string.IsNullOrWhiteSpace(portName) || string.Equals(portName.Trim(), "Auto", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string[] GetOrderedPortNames()
+    internal static string[] GetOrderedPortNames()
     {
         return SerialPort.GetPortNames()
             .OrderBy(GetPortNumber)

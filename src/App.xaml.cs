@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Housing;
+
+public partial class App : Application
+{
+}
