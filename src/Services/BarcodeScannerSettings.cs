@@ -57,7 +57,7 @@ public sealed class BarcodeScannerSettings
         return string.IsNullOrWhiteSpace(portName) || string.Equals(portName.Trim(), "Auto", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string GetString(Dictionary<string, string> values, string key, string defaultValue)
+    internal static string GetString(Dictionary<string, string> values, string key, string defaultValue)
     {
         if (!values.TryGetValue(key, out var value) || string.IsNullOrWhiteSpace(value))
         {
@@ -70,7 +70,7 @@ public sealed class BarcodeScannerSettings
     /// <summary>
     /// Unparsable text such as "9600bps" silently becomes the default instead of failing the load.
     /// </summary>
-    private static int GetInt(Dictionary<string, string> values, string key, int defaultValue)
+    internal static int GetInt(Dictionary<string, string> values, string key, int defaultValue)
     {
         return values.TryGetValue(key, out var value) && int.TryParse(value, out var result)
             ? result
@@ -81,7 +81,7 @@ public sealed class BarcodeScannerSettings
     /// Only TRUE/YES/ON/1 and FALSE/NO/OFF/0 are recognised in any case. Any other word keeps the
     /// default rather than throwing.
     /// </summary>
-    private static bool GetBool(Dictionary<string, string> values, string key, bool defaultValue)
+    internal static bool GetBool(Dictionary<string, string> values, string key, bool defaultValue)
     {
         if (!values.TryGetValue(key, out var value) || string.IsNullOrWhiteSpace(value))
         {

@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace Housing.Services;
@@ -34,68 +32,22 @@ public sealed class StartSignalSettings
             throw new FileNotFoundException("Hardware.ini 파일을 찾을 수 없습니다.", filePath);
         }
 
+        // The same key rules as [BarcodeScanner].
         var values = IniFile.LoadSection(filePath, "StartSignal");
         return new StartSignalSettings
         {
-            Enabled = GetBool(values, "Enabled", false),
-            PhysicalChannel = GetString(values, "PhysicalChannel", string.Empty),
-            ActiveHigh = GetActiveHigh(values, "ActiveLevel", true),
-            RequireInactiveBeforeStart = GetBool(values, "RequireInactiveBeforeStart", true),
-            TimeoutMilliseconds = GetInt(values, "TimeoutMilliseconds", 0),
-            PollIntervalMilliseconds = GetInt(values, "PollIntervalMilliseconds", 20),
-            PostSignalDelayMilliseconds = GetInt(values, "PostSignalDelayMilliseconds", 0)
+            Enabled = BarcodeScannerSettings.GetBool(values, "Enabled", false),
+            PhysicalChannel = BarcodeScannerSettings.GetString(values, "PhysicalChannel", string.Empty),
+            ActiveHigh = !BarcodeScannerSettings.GetString(values, "ActiveLevel", "High").Equals("Low", StringComparison.OrdinalIgnoreCase),
+            RequireInactiveBeforeStart = BarcodeScannerSettings.GetBool(values, "RequireInactiveBeforeStart", true),
+            TimeoutMilliseconds = BarcodeScannerSettings.GetInt(values, "TimeoutMilliseconds", 0),
+            PollIntervalMilliseconds = BarcodeScannerSettings.GetInt(values, "PollIntervalMilliseconds", 20),
+            PostSignalDelayMilliseconds = BarcodeScannerSettings.GetInt(values, "PostSignalDelayMilliseconds", 0)
         };
     }
 
     public bool IsActive(bool lineHigh)
     {
         return lineHigh == ActiveHigh;
-    }
-
-    private static string GetString(Dictionary<string, string> values, string key, string defaultValue)
-    {
-        if (!values.TryGetValue(key, out var value) || string.IsNullOrWhiteSpace(value))
-        {
-            return defaultValue;
-        }
-
-        return value.Trim();
-    }
-
-    private static int GetInt(Dictionary<string, string> values, string key, int defaultValue)
-    {
-        return values.TryGetValue(key, out var value) && int.TryParse(value, out var result)
-            ? result
-            : defaultValue;
-    }
-
-    private static bool GetBool(Dictionary<string, string> values, string key, bool defaultValue)
-    {
-        if (!values.TryGetValue(key, out var value) || string.IsNullOrWhiteSpace(value))
-        {
-            return defaultValue;
-        }
-
-        return value.Trim().ToUpperInvariant() switch
-        {
-            "TRUE" or "YES" or "ON" or "1" => true,
-            "FALSE" or "NO" or "OFF" or "0" => false,
-            _ => defaultValue
-        };
-    }
-
-    private static bool GetActiveHigh(Dictionary<string, string> values, string key, bool defaultValue)
-    {
-        if (!values.TryGetValue(key, out var value) || string.IsNullOrWhiteSpace(value))
-        {
-            return defaultValue;
-        }
-
-        return value.Trim().ToUpperInvariant() switch
-        {
-            "HIGH" => true,
-            "LOW" => false,
-            _ => defaultValue
-        };
     }
 }

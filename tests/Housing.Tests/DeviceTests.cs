@@ -39,9 +39,9 @@ public sealed class DeviceTests : IDisposable
         {equipment}
         """);
 
-    private static Task<BoardMeasurementResult> RunCycleAsync(string hardwareIni, Func<string, Task>? onIcSnRead = null) =>
+    private static Task<BoardMeasurementResult> RunCycleAsync(string hardwareIni, Func<string, Task>? onIcSnRead = null, DateTime? notBefore = null) =>
         new BoardTestService(BoardHardwareSettings.Load(hardwareIni), EquipmentMeasurementSettings.Load(hardwareIni))
-            .RunAsync(onIcSnRead, DateTime.UtcNow.AddMilliseconds(200));
+            .RunAsync(onIcSnRead, notBefore);
 
     /// <summary>
     /// A stand-in records a command a moment after the project's code has sent it.
@@ -66,15 +66,18 @@ public sealed class DeviceTests : IDisposable
             CurrentSetupCommand=CURR:RANG LOW,(@1);SENS:CURR:NPLC 1,(@1)
             CurrentCleanupCommand=CURR:RANG AUTO,(@1)
             """);
+        using var server = new TdsServerStandIn("housing", "Secret#1");
+        var repository = new HousingAssemblyRepository(DatabaseSettings.Load(DatabaseTests.WriteDatabaseIni(_folder, server)));
         string? icSnSeen = null;
         var commandsAtCallback = 0;
 
-        var result = await RunCycleAsync(path, icSn =>
+        // As MainWindow does, the header row is saved when the IC serial is read.
+        var result = await RunCycleAsync(path, async icSn =>
         {
             icSnSeen = icSn;
             commandsAtCallback = _board.Received.Count;
-            return Task.CompletedTask;
-        });
+            await repository.UpsertHeaderAsync(DatabaseTests.Header(icSn));
+        }, DateTime.UtcNow.AddSeconds(3));
 
         Assert.Equal(("00AB12CD", "00AB12CD", 3.3m, 0.125m), (icSnSeen, result.IcSn, result.Voltage, result.Current));
         Assert.Equal(4, commandsAtCallback);
@@ -88,6 +91,8 @@ public sealed class DeviceTests : IDisposable
 
         var limits = new InspectionJudgementSettings { VMin = 3.0m, VMax = 3.6m, AMin = 0.1m, AMax = 0.2m };
         Assert.True(limits.IsPass(result.Voltage, result.Current));
+        await repository.UpdateMeasurementAsync(DatabaseTests.Measurement(result.IcSn, result.Voltage, result.Current, "OK"));
+        Assert.Equal(("AB12-34", 3.3m, "OK"), (server.Database.Row("00AB12CD")!["PCB_Barcode"], server.Database.Row("00AB12CD")!["PT_Vol_1"], server.Database.Row("00AB12CD")!["Result"]));
         _supply.Reading = 0.25m;
         var high = await RunCycleAsync(path);
         Assert.False(limits.IsPass(high.Voltage, high.Current));
