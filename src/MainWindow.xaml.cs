@@ -629,7 +629,7 @@ public partial class MainWindow : Window
             IcSn = icSn,
             PcbBarcode = pcbBarcode,
             PtVol1 = _lastMeasuredVoltage ?? ParseDecimal(VOutputTextBox.Text),
-            PtCurrent1 = ParseDecimal(AOutputTextBox.Text),
+            PtCurrent1 = MilliampsToAmps(ParseDecimal(AOutputTextBox.Text)),
             Result = resultCode,
             Spare1 = null,
             Spare2 = null,

@@ -69,18 +69,18 @@ public sealed class DeviceTests : IDisposable
         using var server = new TdsServerStandIn("housing", "Secret#1");
         var repository = new HousingAssemblyRepository(DatabaseSettings.Load(DatabaseTests.WriteDatabaseIni(_folder, server)));
         string? icSnSeen = null;
-        var commandsAtCallback = 0;
+        var calibratedBeforeCallback = true;
 
         // As MainWindow does, the header row is saved when the IC serial is read.
         var result = await RunCycleAsync(path, async icSn =>
         {
             icSnSeen = icSn;
-            commandsAtCallback = _board.Received.Count;
+            calibratedBeforeCallback = _board.Received.Contains(new BoardHardwareSettings().CalDefaultCommand);
             await repository.UpsertHeaderAsync(DatabaseTests.Header(icSn));
         }, DateTime.UtcNow.AddSeconds(3));
 
         Assert.Equal(("00AB12CD", "00AB12CD", 3.3m, 0.125m), (icSnSeen, result.IcSn, result.Voltage, result.Current));
-        Assert.Equal(4, commandsAtCallback);
+        Assert.False(calibratedBeforeCallback);
         Assert.Equal(["x00o", "x00c_001101:owt28006727ea97c7801", "x00c_001101:ow2800326003e", "x00o", "x00c_001001:owt28006727ea97c7801"], _board.Received);
         Assert.Equal(["OUTP ON,(@1)", "CURR:RANG LOW,(@1)", "SENS:CURR:NPLC 1,(@1)", "CURR:RANG AUTO,(@1)"], await CommandsAsync(_supply, 4));
         foreach (var step in new[] { "CURRENT PRE-BOARD SETUP", "BOARD CONNECT", "Success", "BOARD READ_ID", "BOARD CAL_DEFAULT",
@@ -119,6 +119,14 @@ public sealed class DeviceTests : IDisposable
         using var unreadable = new BoardStandIn("NO-SERIAL", new BoardHardwareSettings());
         var noSerial = await Assert.ThrowsAsync<InvalidOperationException>(() => RunCycleAsync(WriteHardwareIni("CurrentConnection=None", unreadable)));
         Assert.Equal("IC_SN 읽기 실패", noSerial.Message);
+    }
+
+    [Fact]
+    public async Task InstrumentThatDoesNotAnswerTimesOutNamingItsAddress()
+    {
+        var settings = EquipmentMeasurementSettings.Load(WriteHardwareIni("VoltageReadCommand=READ?\nTimeout=300\nCurrentConnection=None"));
+        var error = await Assert.ThrowsAsync<TimeoutException>(() => new EquipmentMeasurementService(settings).ReadAsync());
+        Assert.Contains($"127.0.0.1:{settings.Voltage.Port}", error.Message);
     }
 
     [Fact]
