@@ -159,6 +159,13 @@ public partial class MainWindow : Window
 
     private async Task<bool> ProcessScannerTextAsync(string scannerText, bool runBoardSequence, bool showInvalidInput)
     {
+        // A scan that arrives while a test runs is dropped, so the record keeps the barcode the
+        // test started with.
+        if (_isBoardTestRunning)
+        {
+            return false;
+        }
+
         scannerText = scannerText.Trim();
         var hasScannerText = scannerText.Length > 0;
         var acceptedScannerInput = TryExtractPcbBarcode(scannerText, out var acceptedBarcode);
@@ -287,11 +294,12 @@ public partial class MainWindow : Window
         }
 
         // Last fallback is a "KEY:VALUE;" list such as "MODEL:X;SERIAL:S1;OPTION:Y"; all three
-        // keys must be present and SERIAL is returned. A repeated key throws from ToDictionary.
+        // keys must be present and SERIAL is returned. A repeated key keeps its first value.
         var values = scannerText
             .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(part => part.Split(':', 2, StringSplitOptions.TrimEntries))
             .Where(parts => parts.Length == 2)
+            .DistinctBy(parts => parts[0], StringComparer.OrdinalIgnoreCase)
             .ToDictionary(parts => parts[0], parts => parts[1], StringComparer.OrdinalIgnoreCase);
 
         if (values.ContainsKey("MODEL") == false ||

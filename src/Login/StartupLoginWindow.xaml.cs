@@ -283,7 +283,14 @@ public partial class StartupLoginWindow : Window
         _loginHistoryStore.Remember("LineNo", result.LineNo);
         _loginHistoryStore.Remember("LotNo", result.LotNo);
         _loginHistoryStore.Remember("JigNo", result.JigNo);
-        _loginHistoryStore.Save();
+        try
+        {
+            _loginHistoryStore.Save();
+        }
+        catch
+        {
+            // A history file that cannot be written must not refuse a login already accepted.
+        }
     }
 
     private void RememberOperatorHistory(string operatorId)

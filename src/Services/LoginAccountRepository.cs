@@ -41,7 +41,7 @@ public sealed class LoginAccountRepository
             bool flag => flag,
             byte value => value == 1,
             int value => value == 1,
-            _ => result is not null && Convert.ToInt32(result) == 1
+            _ => result is not null and not DBNull && Convert.ToInt32(result) == 1
         };
     }
 

@@ -109,7 +109,7 @@ public sealed class LoginSelectionOptions
 
         foreach (var item in source)
         {
-            var value = item.Trim();
+            var value = item?.Trim();
             if (!string.IsNullOrWhiteSpace(value) && !result.Any(existing => string.Equals(existing, value, StringComparison.OrdinalIgnoreCase)))
             {
                 result.Add(value);
@@ -129,8 +129,8 @@ public sealed class LoginSelectionOptions
         var result = new List<LoginAccountOption>();
         foreach (var item in source)
         {
-            var id = item.Id?.Trim() ?? string.Empty;
-            var password = item.Password ?? string.Empty;
+            var id = item?.Id?.Trim() ?? string.Empty;
+            var password = item?.Password ?? string.Empty;
             if (!string.IsNullOrWhiteSpace(id) && !string.IsNullOrWhiteSpace(password) && !result.Any(existing => string.Equals(existing.Id, id, StringComparison.OrdinalIgnoreCase)))
             {
                 result.Add(new LoginAccountOption(id, password));

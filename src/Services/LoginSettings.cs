@@ -34,14 +34,15 @@ public sealed class LoginSettings
     public string GetProcedureName()
     {
         // Allows one to three dot-separated parts, such as "db.dbo.Proc"; empty parts are removed,
-        // so "dbo..Proc" becomes "dbo.Proc".
+        // so ".Proc" becomes "Proc", but "db..Proc" keeps its empty schema part, which stands for
+        // the default schema.
         var parts = Procedure.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (parts.Length is > 3 or 0 || parts.Any(part => !IsSqlIdentifier(part)))
         {
             throw new InvalidOperationException("Check Database.ini [Login] Procedure value.");
         }
 
-        return string.Join(".", parts);
+        return string.Join(Procedure.Split('.', StringSplitOptions.TrimEntries) is [_, "", _] && parts.Length == 2 ? ".." : ".", parts);
     }
 
     private static string GetProcessName(Dictionary<string, string> values)

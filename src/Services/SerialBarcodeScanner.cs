@@ -241,6 +241,11 @@ public sealed class SerialBarcodeScanner : IDisposable
     {
         lock (session.Sync)
         {
+            if (session.IsDisposed)
+            {
+                return [];
+            }
+
             session.Buffer.Append(text);
             List<string> scans = DrainCompleteScans(session.Buffer);
             if (session.Buffer.Length > 0)
@@ -264,6 +269,12 @@ public sealed class SerialBarcodeScanner : IDisposable
         string scan;
         lock (session.Sync)
         {
+            // A callback already queued when the session was closed finds its timer disposed.
+            if (session.IsDisposed)
+            {
+                return;
+            }
+
             scan = NormalizeScanText(session.Buffer.ToString());
             session.Buffer.Clear();
             session.CommitTimer.Change(Timeout.Infinite, Timeout.Infinite);
@@ -450,12 +461,18 @@ public sealed class SerialBarcodeScanner : IDisposable
         public StringBuilder Buffer { get; } = new();
         public object Sync { get; } = new();
         public Timer CommitTimer { get; }
+        public bool IsDisposed { get; private set; }
 
         public void Dispose()
         {
-            // The timer is disposed first so that it does not fire a commit against a disposed
-            // port.
-            CommitTimer.Dispose();
+            // The timer is disposed first, under Sync, so that it does not fire a commit against a
+            // disposed port.
+            lock (Sync)
+            {
+                IsDisposed = true;
+                CommitTimer.Dispose();
+            }
+
             Port.Dispose();
         }
     }
