@@ -42,7 +42,8 @@ public sealed class LoginSettings
             throw new InvalidOperationException("Check Database.ini [Login] Procedure value.");
         }
 
-        return string.Join(Procedure.Split('.', StringSplitOptions.TrimEntries) is [_, "", _] && parts.Length == 2 ? ".." : ".", parts);
+        var keepsDefaultSchema = Procedure.Split('.', StringSplitOptions.TrimEntries) is [_, "", _] && parts.Length == 2;
+        return string.Join(keepsDefaultSchema ? ".." : ".", parts);
     }
 
     private static string GetProcessName(Dictionary<string, string> values)
