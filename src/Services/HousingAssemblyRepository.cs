@@ -230,7 +230,7 @@ WHERE
             InitialCatalog = _settings.Database,
             UserID = _settings.DbId,
             Password = _settings.DbPw,
-            Encrypt = (SqlConnectionEncryptOption)_settings.Encrypt,
+            Encrypt = _settings.Encrypt,
             TrustServerCertificate = _settings.TrustServerCertificate,
             ConnectTimeout = _settings.Timeout
         };

@@ -60,7 +60,7 @@ public sealed class LoginAccountRepository
             InitialCatalog = _databaseSettings.Database,
             UserID = _databaseSettings.DbId,
             Password = _databaseSettings.DbPw,
-            Encrypt = (SqlConnectionEncryptOption)_databaseSettings.Encrypt,
+            Encrypt = _databaseSettings.Encrypt,
             TrustServerCertificate = _databaseSettings.TrustServerCertificate,
             ConnectTimeout = _databaseSettings.Timeout
         };
