@@ -259,7 +259,7 @@ public partial class MainWindow : Window
                     ResultOutputTextBox.Text = $"Barcode scanner input failed: {ex.Message}";
                 }
             }),
-            System.Windows.Threading.DispatcherPriority.Input);
+            DispatcherPriority.Input);
     }
 
     private static bool TryExtractPcbBarcode(string scannerText, out string pcbBarcode)
@@ -378,11 +378,11 @@ public partial class MainWindow : Window
                                        "3. CAL DEFAULT 조건 설정" + Environment.NewLine +
                                        "4. 시작 신호 기준 지연 후 계측 장비에서 V/A 읽기";
 
-            var measurementService = new BoardTestService(boardSettings, equipmentSettings);
+            var boardTestService = new BoardTestService(boardSettings, equipmentSettings);
             string? dbHeaderSaveError = null;
             // The header row is written as soon as the IC serial is known, before measuring, so a
             // board that later fails still has a record; its error is kept for the final message.
-            var result = await measurementService.RunAsync(async icSn =>
+            var result = await boardTestService.RunAsync(async icSn =>
             {
                 IcSnOutputTextBox.Text = icSn;
                 dbHeaderSaveError = await SaveHeaderStatusAsync(icSn);
@@ -539,7 +539,7 @@ public partial class MainWindow : Window
                 Keyboard.Focus(BarcodeTextBox);
                 BarcodeTextBox.SelectAll();
             }),
-            System.Windows.Threading.DispatcherPriority.Input);
+            DispatcherPriority.Input);
     }
 
     private async Task<string?> SaveHeaderStatusAsync(string icSn)
